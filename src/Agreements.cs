@@ -129,7 +129,7 @@ namespace OpenFieldService.Plugins
                 return; // no process start set — nothing to do
 
             // The flag is the only difference from the Custom API path below, which passes true.
-            run.Agreements.GenerateWorkOrder(run.Context.PrimaryEntityId, spawnChildFlows: false);
+            run.Agreements.GenerateWorkOrder(run.Context.PrimaryEntityId, byHand: false);
         }
     }
 
@@ -167,7 +167,7 @@ namespace OpenFieldService.Plugins
             if (dateRef == null)
                 throw new InvalidPluginExecutionException("Generate Work Order needs a booking date.");
 
-            var workOrderId = run.Agreements.GenerateWorkOrder(dateRef.Id, spawnChildFlows: true);
+            var workOrderId = run.Agreements.GenerateWorkOrder(dateRef.Id, byHand: true);
             // The output is always a Guid, even when GenerateWorkOrder returns null.
             run.Context.OutputParameters["WorkOrderId"] = workOrderId ?? System.Guid.Empty;
         }
