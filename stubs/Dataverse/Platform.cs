@@ -52,9 +52,12 @@ public sealed class Platform
     /// <summary>A service acting as the user; null is the system.</summary>
     public IOrganizationService Service(Guid? userId = null) => new OrganizationService(this, userId ?? SystemUserId);
 
-    /// <summary>The table's rows, oldest first.</summary>
-    public IEnumerable<Entity> Rows(string table) =>
-        Table(table).Values.OrderBy(r => r.GetAttributeValue<DateTime>("createdon")).Select(Clone);
+    /// <summary>Copies of the table's rows, oldest first.</summary>
+    public IEnumerable<Entity> Rows(string table) => Stored(table).Select(Clone);
+
+    /// <summary>The stored rows themselves, oldest first, for reading only.</summary>
+    internal IEnumerable<Entity> Stored(string table) =>
+        Table(table).Values.OrderBy(r => r.GetAttributeValue<DateTime>("createdon"));
 
     internal Dictionary<Guid, Entity> Table(string table)
     {
@@ -138,7 +141,7 @@ public sealed class Platform
         if (!_apis.TryGetValue(request.RequestName, out var api))
             throw Fault($"The message {request.RequestName} isn't known.");
         var reference = request.Parameters.TryGetValue("Target", out var r) ? r as EntityReference : null;
-        var context = new Context(api.Message, reference?.LogicalName ?? api.Table ?? "none", reference?.Id ?? Guid.Empty, userId, 30, tag);
+        var context = new Context(api.Message, reference?.LogicalName ?? api.Table ?? "none", reference?.Id ?? Guid.Empty, userId, 30, Shared(tag));
         foreach (var parameter in request.Parameters) context.InputParameters[parameter.Key] = parameter.Value;
         RunStep(api, context);
         var response = new OrganizationResponse { ResponseName = request.RequestName };
@@ -168,11 +171,10 @@ public sealed class Platform
             && target.RowVersion != before.RowVersion)
             throw Fault("The version of the existing record doesn't match the RowVersion property provided.");
 
-        var shared = new ParameterCollection();
-        if (tag != null) shared["tag"] = tag;
+        var shared = Shared(tag);
         Context ContextFor(Step step, Entity pre, Entity post)
         {
-            var context = new Context(message, table, id, userId, step.Stage, tag) { SharedVariables = shared };
+            var context = new Context(message, table, id, userId, step.Stage, shared);
             foreach (var parameter in request.Parameters)
                 if (parameter.Key != "Targets") context.InputParameters[parameter.Key] = parameter.Value;
             context.InputParameters["Target"] = (object)target ?? reference;
@@ -215,6 +217,9 @@ public sealed class Platform
         row.RowVersion = (++_version).ToString();
         return row;
     }
+
+    /// <summary>The shared variables of one operation's steps: the request's tag, when it has one.</summary>
+    private static ParameterCollection Shared(object tag) => tag == null ? new() : new() { ["tag"] = tag };
 
     private DateTime Tick()
     {
@@ -281,7 +286,7 @@ public sealed class OrganizationService(Platform platform, Guid userId) : IOrgan
 }
 
 /// <summary>The execution context that one step receives.</summary>
-internal sealed class Context(string message, string table, Guid id, Guid userId, int stage, object tag) : IPluginExecutionContext
+internal sealed class Context(string message, string table, Guid id, Guid userId, int stage, ParameterCollection shared) : IPluginExecutionContext
 {
     public int Mode => 0;
     public int IsolationMode => 2;
@@ -292,7 +297,7 @@ internal sealed class Context(string message, string table, Guid id, Guid userId
     public string SecondaryEntityName => "none";
     public ParameterCollection InputParameters { get; } = new();
     public ParameterCollection OutputParameters { get; } = new();
-    public ParameterCollection SharedVariables { get; set; } = tag == null ? new() : new() { ["tag"] = tag };
+    public ParameterCollection SharedVariables => shared;
     public Guid UserId => userId;
     public Guid InitiatingUserId => userId;
     public Guid BusinessUnitId => Guid.Empty;

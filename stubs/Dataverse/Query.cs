@@ -20,7 +20,7 @@ internal static class Query
 
     private static EntityCollection Run(Platform platform, QueryExpression query)
     {
-        IEnumerable<(Entity Row, Entity Result)> rows = platform.Rows(query.EntityName)
+        IEnumerable<(Entity Row, Entity Result)> rows = platform.Stored(query.EntityName)
             .Where(row => Matches(row, query.Criteria))
             .SelectMany(row => Join(platform, row, query.LinkEntities, Project(row, query.ColumnSet)));
         foreach (var order in query.Orders)
@@ -66,7 +66,7 @@ internal static class Query
         }
         var from = Normalize(Value(row, link.LinkFromAttributeName));
         var alias = link.EntityAlias ?? link.LinkToEntityName;
-        foreach (var linked in platform.Rows(link.LinkToEntityName))
+        foreach (var linked in platform.Stored(link.LinkToEntityName))
         {
             if (from == null || Comparer.Instance.Compare(from, Normalize(Value(linked, link.LinkToAttributeName))) != 0
                 || !Matches(linked, link.LinkCriteria))
@@ -87,8 +87,8 @@ internal static class Query
 
     private static bool Matches(Entity row, FilterExpression filter)
     {
-        var results = filter.Conditions.Select(c => Matches(row, c)).Concat(filter.Filters.Select(f => Matches(row, f)));
-        return filter.FilterOperator == LogicalOperator.And ? results.All(r => r) : !results.Any() || results.Any(r => r);
+        var results = filter.Conditions.Select(c => Matches(row, c)).Concat(filter.Filters.Select(f => Matches(row, f))).ToList();
+        return filter.FilterOperator == LogicalOperator.And ? results.All(r => r) : results.Count == 0 || results.Contains(true);
     }
 
     private static bool Matches(Entity row, ConditionExpression condition)
