@@ -82,7 +82,26 @@ public sealed class Platform
         return null;
     }
 
-    internal Entity Retrieve(string table, Guid id, ColumnSet columns) => Query.Project(Find(table, id), columns);
+    internal Entity Retrieve(string table, Guid id, ColumnSet columns) => Named(Query.Project(Find(table, id), columns));
+
+    /// <summary>A row as reads hand it back: each lookup, joined ones too, carries the referenced row's name.</summary>
+    internal Entity Named(Entity row)
+    {
+        foreach (var attribute in row.Attributes.ToList())
+            row[attribute.Key] = attribute.Value switch
+            {
+                EntityReference r => Named(r),
+                AliasedValue { Value: EntityReference r } a => new AliasedValue(a.EntityLogicalName, a.AttributeLogicalName, Named(r)),
+                var value => value
+            };
+        return row;
+    }
+
+    private EntityReference Named(EntityReference reference) => new(reference.LogicalName, reference.Id)
+    {
+        Name = Find(reference.LogicalName, reference.Id, false)?.GetAttributeValue<string>(reference.LogicalName == "systemuser" ? "fullname"
+            : reference.LogicalName.StartsWith("ofs_", StringComparison.Ordinal) ? "ofs_name" : "name")
+    };
 
     /// <summary>Runs a request, with its steps, as the user. A failed top-level request leaves no change.</summary>
     internal OrganizationResponse Execute(OrganizationRequest request, Guid userId)
@@ -276,7 +295,12 @@ public sealed class OrganizationService(Platform platform, Guid userId) : IOrgan
     public void Update(Entity entity) => Execute(new UpdateRequest { Target = entity });
     public void Delete(string entityName, Guid id) => Execute(new DeleteRequest { Target = new EntityReference(entityName, id) });
     public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) => platform.Retrieve(entityName, id, columnSet);
-    public EntityCollection RetrieveMultiple(QueryBase query) => Query.Run(platform, query);
+    public EntityCollection RetrieveMultiple(QueryBase query)
+    {
+        var result = Query.Run(platform, query);
+        foreach (var row in result.Entities) platform.Named(row);
+        return result;
+    }
     public OrganizationResponse Execute(OrganizationRequest request) => platform.Execute(request, userId);
 
     public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) =>

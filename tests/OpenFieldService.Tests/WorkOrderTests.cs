@@ -74,7 +74,8 @@ public class WorkOrderTests : PlatformTest
         Assert.Equal(Status("ofs_requirementstatus", 3).Id, Get("ofs_resourcerequirement", PrimaryRequirement(cancelled).Id).GetAttributeValue<EntityReference>("ofs_status").Id);
 
         var posted = Ref("ofs_workorder", Create("ofs_workorder", "ofs_name", "WO-2"));
-        Create("ofs_workorderproduct", "ofs_workorder", posted, "ofs_name", "Valve", "ofs_linestatus", Option(583120001),
+        var valve = Ref("ofs_product", Create("ofs_product", "ofs_name", "Valve"));
+        Create("ofs_workorderproduct", "ofs_workorder", posted, "ofs_product", valve, "ofs_name", "Copper valve", "ofs_linestatus", Option(583120001),
             "ofs_quantity", 2m, "ofs_unitamount", new Money(10m));
         Create("ofs_workorderservice", "ofs_workorder", posted, "ofs_name", "Labour", "ofs_linestatus", Option(583120001), "ofs_duration", 90);
         Create("ofs_workorderproduct", "ofs_workorder", posted, "ofs_name", "Spare", "ofs_linestatus", Option(583120000), "ofs_quantity", 1m);
