@@ -82,7 +82,7 @@ public sealed class Platform
         return null;
     }
 
-    internal Entity Retrieve(string table, Guid id, ColumnSet columns) => Named(Query.Project(Find(table, id), columns));
+    internal Entity Retrieve(string table, Guid id, ColumnSet columns) => Query.Project(Find(table, id), columns);
 
     /// <summary>A row as reads hand it back: each lookup, joined ones too, carries the referenced row's name.</summary>
     internal Entity Named(Entity row)
@@ -294,7 +294,7 @@ public sealed class OrganizationService(Platform platform, Guid userId) : IOrgan
     public Guid Create(Entity entity) => (Guid)Execute(new CreateRequest { Target = entity })["id"];
     public void Update(Entity entity) => Execute(new UpdateRequest { Target = entity });
     public void Delete(string entityName, Guid id) => Execute(new DeleteRequest { Target = new EntityReference(entityName, id) });
-    public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) => platform.Retrieve(entityName, id, columnSet);
+    public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) => platform.Named(platform.Retrieve(entityName, id, columnSet));
     public EntityCollection RetrieveMultiple(QueryBase query)
     {
         var result = Query.Run(platform, query);
