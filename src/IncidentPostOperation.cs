@@ -2,7 +2,7 @@
  * Keeps work orders in step with their incidents after an incident is created, updated or deleted,
  * reading the "pre" and "post" images. An active primary incident clears the other primaries on
  * its work order when it newly becomes primary, and it mirrors its fields onto that work order. An
- * active primary that is deleted or made inactive gets a replacement on its old work order. Any
+ * active primary that is deleted, made inactive or moved gets a replacement on its old work order. Any
  * save that can change an incident's estimated duration refreshes the duration totals. The three
  * steps run one after another and independently, through the run's Incidents and Requirements
  * helpers.
@@ -33,9 +33,13 @@ namespace OpenFieldService.Plugins
                              && post.GetAttributeValue<OptionSetValue>("statecode")?.Value == 0)
             {
                 // A Create has no earlier state, so a new active primary always counts as newly
-                // primary. An Update counts only when the pre image was not primary or is missing.
+                // primary. An Update counts when the pre image is missing, was not primary, was
+                // inactive, or sat on another work order.
                 bool becamePrimary = message == "Create"
-                                   || !(pre?.GetAttributeValue<bool>("ofs_isprimary") ?? false);
+                                   || !(pre?.GetAttributeValue<bool>("ofs_isprimary") ?? false)
+                                   || pre.GetAttributeValue<OptionSetValue>("statecode")?.Value != 0
+                                   || !RecordState.SameValue(pre.GetAttributeValue<EntityReference>("ofs_workorder"),
+                                                             post.GetAttributeValue<EntityReference>("ofs_workorder"));
                 var whose = post.GetAttributeValue<EntityReference>("ofs_workorder");
 
                 // Only a newly primary incident that has a work order clears its siblings, so
@@ -45,16 +49,17 @@ namespace OpenFieldService.Plugins
                     run.Incidents.ClearOtherPrimaries(whose.Id, post.Id);
                 }
 
-                // On Update, mirroring runs only when one of the Mirrored columns differs between
-                // the images, so saving an unrelated field writes nothing to the work order.
-                if (message == "Create" || MirroredFieldChanged(pre, post))
+                // On Update, mirroring runs only when the incident became primary or one of the
+                // Mirrored columns differs between the images, so saving an unrelated field writes
+                // nothing to the work order.
+                if (message == "Create" || becamePrimary || MirroredFieldChanged(pre, post))
                 {
                     run.Incidents.MirrorPrimaryOntoWorkOrder(post);
                 }
             }
 
-            // 2. An active primary that went away (deleted or no longer active) is replaced on its
-            //    old work order.
+            // 2. An active primary that went away (deleted, no longer active or moved to another
+            //    work order) is replaced on its old work order.
             bool wasPrimary = pre != null && pre.GetAttributeValue<bool>("ofs_isprimary")
                               && pre.GetAttributeValue<OptionSetValue>("statecode")?.Value == 0;
             // On Update a post image without an active statecode also counts as lost: a missing
@@ -62,8 +67,10 @@ namespace OpenFieldService.Plugins
             bool lostIt = message == "Delete"
                           || (message == "Update" && post?.GetAttributeValue<OptionSetValue>("statecode")?.Value != 0);
             var oldWorkOrder = pre?.GetAttributeValue<EntityReference>("ofs_workorder");
-            // The old work order comes from the pre image, so an incident that is deleted or
-            // deactivated while it was primary is replaced where it used to be.
+            lostIt |= message == "Update"
+                      && !RecordState.SameValue(oldWorkOrder, post?.GetAttributeValue<EntityReference>("ofs_workorder"));
+            // The old work order comes from the pre image, so an incident that is deleted,
+            // deactivated or moved while it was primary is replaced where it used to be.
             if (wasPrimary && lostIt && oldWorkOrder != null)
             {
                 run.Incidents.ReplacePrimary(oldWorkOrder.Id, pre.Id);

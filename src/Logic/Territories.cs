@@ -38,8 +38,9 @@ namespace OpenFieldService.Plugins.Logic
             var code = Normalize(postalCode);
             if (code != null)
             {
-                // A null country becomes empty. A record with a non-blank country matches only
-                // when its trimmed value equals this one, ignoring case.
+                // A null country becomes empty, and an empty one matches any record. Otherwise a
+                // record with a non-blank country matches only when its trimmed value equals this
+                // one, ignoring case.
                 var dataverseCountry = (country ?? "").Trim();
                 var query = new QueryExpression("ofs_postalcode")
                 {
@@ -57,10 +58,11 @@ namespace OpenFieldService.Plugins.Logic
                         ? "[" + c + "]" : c.ToString())));
                 query.AddOrder("createdon", OrderType.Ascending);
                 // The oldest record whose spaceless name equals the code and whose country
-                // is blank or matches wins.
+                // is blank or matches a given one wins.
                 var exact = _service.RetrieveMultiple(query).Entities.FirstOrDefault(r =>
                     Normalize(r.GetAttributeValue<string>("ofs_name")) == code
-                    && (string.IsNullOrWhiteSpace(r.GetAttributeValue<string>("ofs_country"))
+                    && (dataverseCountry.Length == 0
+                        || string.IsNullOrWhiteSpace(r.GetAttributeValue<string>("ofs_country"))
                         || string.Equals(r.GetAttributeValue<string>("ofs_country").Trim(), dataverseCountry,
                             StringComparison.OrdinalIgnoreCase)));
                 // Only the first exact match is used: if it has no territory, the lookup falls

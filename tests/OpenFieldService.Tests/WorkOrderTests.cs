@@ -17,8 +17,11 @@ public class WorkOrderTests : PlatformTest
 
         var byCode = Create("ofs_workorder", "ofs_postalcode", " ab1 2cd", "ofs_serviceaccount", account);
         var byAccount = Create("ofs_workorder", "ofs_postalcode", "ZZ9 9ZZ", "ofs_serviceaccount", account);
+        Create("ofs_postalcode", "ofs_name", "CD3 4EF", "ofs_country", "UK", "ofs_serviceterritory", Ref("ofs_territory", north));
+        var noCountry = Create("ofs_workorder", "ofs_postalcode", "CD3 4EF", "ofs_serviceaccount", account);
 
         Assert.Equal(north, Get("ofs_workorder", byCode).GetAttributeValue<EntityReference>("ofs_serviceterritory").Id);
+        Assert.Equal(north, Get("ofs_workorder", noCountry).GetAttributeValue<EntityReference>("ofs_serviceterritory").Id);
         Assert.Equal(south, Get("ofs_workorder", byAccount).GetAttributeValue<EntityReference>("ofs_serviceterritory").Id);
     }
 
@@ -148,6 +151,32 @@ public class WorkOrderTests : PlatformTest
 
         Assert.True(Get("ofs_workorderincident", next).GetAttributeValue<bool>("ofs_isprimary"));
         Assert.Equal(noise.Id, Get("ofs_workorder", workOrder.Id).GetAttributeValue<EntityReference>("ofs_primaryincidenttype").Id);
+    }
+
+    [Fact]
+    public void IncidentPostOperationClearsTheSiblingsOfAReactivatedOrMovedPrimary()
+    {
+        var leak = Ref("ofs_incidenttype", Create("ofs_incidenttype", "ofs_name", "Leak"));
+        var noise = Ref("ofs_incidenttype", Create("ofs_incidenttype", "ofs_name", "Noise"));
+        var first = Ref("ofs_workorder", Create("ofs_workorder", "ofs_name", "WO-1"));
+        var second = Ref("ofs_workorder", Create("ofs_workorder", "ofs_name", "WO-2"));
+        var primary = Create("ofs_workorderincident", "ofs_workorder", first, "ofs_incidenttype", leak);
+        var other = Create("ofs_workorderincident", "ofs_workorder", first, "ofs_incidenttype", noise);
+        Update("ofs_workorderincident", other, "statecode", Option(1));
+        Update("ofs_workorderincident", other, "ofs_isprimary", true);
+
+        Update("ofs_workorderincident", other, "statecode", Option(0));
+
+        Assert.False(Get("ofs_workorderincident", primary).GetAttributeValue<bool>("ofs_isprimary"));
+        Assert.Equal(noise.Id, Get("ofs_workorder", first.Id).GetAttributeValue<EntityReference>("ofs_primaryincidenttype").Id);
+
+        var stays = Create("ofs_workorderincident", "ofs_workorder", second, "ofs_incidenttype", leak);
+        Update("ofs_workorderincident", other, "ofs_workorder", second);
+
+        Assert.False(Get("ofs_workorderincident", stays).GetAttributeValue<bool>("ofs_isprimary"));
+        Assert.Equal(noise.Id, Get("ofs_workorder", second.Id).GetAttributeValue<EntityReference>("ofs_primaryincidenttype").Id);
+        Assert.True(Get("ofs_workorderincident", primary).GetAttributeValue<bool>("ofs_isprimary"));
+        Assert.Equal(leak.Id, Get("ofs_workorder", first.Id).GetAttributeValue<EntityReference>("ofs_primaryincidenttype").Id);
     }
 
     [Fact]
