@@ -27,6 +27,9 @@ namespace OpenFieldService.Plugins
             string message = run.Context.MessageName;
             Entity pre = run.Context.PreImage("pre");
             Entity post = run.Context.PostImage("post");
+            // Whether the incident sits on another work order than before; a missing image reads as none.
+            bool moved = !RecordState.SameValue(pre?.GetAttributeValue<EntityReference>("ofs_workorder"),
+                                                post?.GetAttributeValue<EntityReference>("ofs_workorder"));
 
             // 1. A primary incident's type/description/duration/asset mirrors straight onto its work order.
             if (post != null && post.GetAttributeValue<bool>("ofs_isprimary")
@@ -38,8 +41,7 @@ namespace OpenFieldService.Plugins
                 bool becamePrimary = message == "Create"
                                    || !(pre?.GetAttributeValue<bool>("ofs_isprimary") ?? false)
                                    || pre.GetAttributeValue<OptionSetValue>("statecode")?.Value != 0
-                                   || !RecordState.SameValue(pre.GetAttributeValue<EntityReference>("ofs_workorder"),
-                                                             post.GetAttributeValue<EntityReference>("ofs_workorder"));
+                                   || moved;
                 var whose = post.GetAttributeValue<EntityReference>("ofs_workorder");
 
                 // Only a newly primary incident that has a work order clears its siblings, so
@@ -63,12 +65,10 @@ namespace OpenFieldService.Plugins
             bool wasPrimary = pre != null && pre.GetAttributeValue<bool>("ofs_isprimary")
                               && pre.GetAttributeValue<OptionSetValue>("statecode")?.Value == 0;
             // On Update a post image without an active statecode also counts as lost: a missing
-            // value reads as null, and null is not 0.
+            // value reads as null, and null is not 0. So does a move to another work order.
             bool lostIt = message == "Delete"
-                          || (message == "Update" && post?.GetAttributeValue<OptionSetValue>("statecode")?.Value != 0);
+                          || (message == "Update" && (post?.GetAttributeValue<OptionSetValue>("statecode")?.Value != 0 || moved));
             var oldWorkOrder = pre?.GetAttributeValue<EntityReference>("ofs_workorder");
-            lostIt |= message == "Update"
-                      && !RecordState.SameValue(oldWorkOrder, post?.GetAttributeValue<EntityReference>("ofs_workorder"));
             // The old work order comes from the pre image, so an incident that is deleted,
             // deactivated or moved while it was primary is replaced where it used to be.
             if (wasPrimary && lostIt && oldWorkOrder != null)
@@ -84,8 +84,7 @@ namespace OpenFieldService.Plugins
                                                           post?.GetAttributeValue<int?>("ofs_estimatedduration"))
                                 || !RecordState.SameValue(pre?.GetAttributeValue<OptionSetValue>("statecode"),
                                                           post?.GetAttributeValue<OptionSetValue>("statecode"))
-                                || !RecordState.SameValue(pre?.GetAttributeValue<EntityReference>("ofs_workorder"),
-                                                          post?.GetAttributeValue<EntityReference>("ofs_workorder"));
+                                || moved;
             // Example: an update that changes only the description skips the recalculation. Moving
             // an incident from work order A to B changes ofs_workorder, so both A and B are
             // recalculated.
