@@ -18,7 +18,7 @@ using OpenFieldService.Plugins.Common;
 namespace OpenFieldService.Plugins.Logic
 {
     /// <summary>
-    /// Service agreements (BL16.1-12): the booking dates generated from their booking setups, and the work orders
+    /// Service agreements: the booking dates generated from their booking setups, and the work orders
     /// generated from booking dates. Driven by the agreement saved, the booking setup saved, the "Run Daily Work"
     /// action, work order generation for a booking date and the copying of a booking incident's items.
     /// </summary>
@@ -148,7 +148,7 @@ namespace OpenFieldService.Plugins.Logic
         }
 
         /// <summary>
-        /// The service settings (BL16.10, BL16.11) at their defaults when there is no settings record or one of its
+        /// The service settings at their defaults when there is no settings record or one of its
         /// fields was left empty. Loaded on demand and cached: only some triggers need it.
         /// </summary>
         public Settings Load()
@@ -187,7 +187,7 @@ namespace OpenFieldService.Plugins.Logic
             return _settings = settings;
         }
 
-        /// <summary>Agreement saved: a dates rebuild (activation, a changed period) or the cancel cascade (BL16.12).</summary>
+        /// <summary>Agreement saved: a dates rebuild (activation, a changed period) or the cancel cascade.</summary>
         public void OnAgreementSaved(Entity pre, Entity post)
         {
             // Without a post image there is nothing to compare, so a delete or an unregistered
@@ -202,7 +202,7 @@ namespace OpenFieldService.Plugins.Logic
             var from = pre?.GetAttributeValue<OptionSetValue>("ofs_systemstatus")?.Value;
             var to = post.GetAttributeValue<OptionSetValue>("ofs_systemstatus")?.Value;
 
-            // "Save" on an Active agreement regenerates its dates when its period changed (CS105).
+            // "Save" on an Active agreement regenerates its dates when its period changed.
             if (from == to)
             {
                 // A missing pre image counts as "no change", so a save without a pre image never
@@ -256,7 +256,7 @@ namespace OpenFieldService.Plugins.Logic
             var agreement = _service.Retrieve("ofs_agreement", agreementId, new ColumnSet(AgreementColumns));
             if (agreement.GetAttributeValue<OptionSetValue>("ofs_systemstatus")?.Value != (int)AgreementSystemStatus.Active)
             {
-                return;   // CS106: "Active" only
+                return;   // "Active" only
             }
             // Only this one setup is rebuilt. The agreement's other setups and their dates are
             // left as they are.
@@ -286,7 +286,7 @@ namespace OpenFieldService.Plugins.Logic
             RemoveUngeneratedDates("ofs_bookingsetup", setup.Id);   // a setup that stopped occurring loses its planned dates
             if (setup.GetAttributeValue<OptionSetValue>("statecode")?.Value != (int)ActiveState.Active)
             {
-                return;   // an inactive setup keeps the rows it already produced (BL16.2)
+                return;   // an inactive setup keeps the rows it already produced
             }
 
             // The date range is figured in the owner's local calendar, not in UTC.
@@ -314,7 +314,7 @@ namespace OpenFieldService.Plugins.Logic
             CreateDates(setup, agreement, from, to, existing, MaxDatesPerSave);
         }
 
-        /// <summary>Creates the setup's occurrences in the range, skipping those that already have a booking date (BL16.8.4.4).</summary>
+        /// <summary>Creates the setup's occurrences in the range, skipping those that already have a booking date.</summary>
         private int CreateDates(Entity setup, Entity agreement, DateTime from, DateTime to, HashSet<DateTime> skip, int max)
         {
             // An empty range or a spent budget returns 0 before the recurrence is parsed. Process
@@ -420,7 +420,7 @@ namespace OpenFieldService.Plugins.Logic
         }
 
         /// <summary>
-        /// "Run Daily Work" (CS87): expires the Active agreements past their end date, extends the date horizon of
+        /// "Run Daily Work": expires the Active agreements past their end date, extends the date horizon of
         /// the rest, and marks the booking dates whose work-generation window has opened as handed over.
         /// </summary>
         public RunResult Process()
@@ -506,7 +506,7 @@ namespace OpenFieldService.Plugins.Logic
             // is done in the loop.
             dueQuery.Criteria.AddCondition("ofs_bookingdate", ConditionOperator.OnOrBefore, now.Date.AddDays(367));
 
-            // A date whose attempt crashed early is retried an hour after it was taken (BL16.8.4.3) rather than at once.
+            // A date whose attempt crashed early is retried an hour after it was taken rather than at once.
             var notInProcess = new FilterExpression(LogicalOperator.Or);
             notInProcess.AddCondition("ofs_processstartedon", ConditionOperator.Null);
             // Example: a date stamped 50 minutes ago is left out, and one stamped 61 minutes ago
@@ -514,14 +514,14 @@ namespace OpenFieldService.Plugins.Logic
             notInProcess.AddCondition("ofs_processstartedon", ConditionOperator.LessThan, now.AddHours(-1));
             dueQuery.Criteria.AddFilter(notInProcess);
 
-            // The setup's own days in advance and postponement (BL16.8.4.1, BL16.8.4.2).
+            // The setup's own days in advance and postponement.
             var setupLink = dueQuery.AddLink("ofs_agreementbookingsetup", "ofs_bookingsetup", "ofs_agreementbookingsetupid");
             setupLink.EntityAlias = "s";
             setupLink.Columns = new ColumnSet("ofs_generatewodaysinadvance", "ofs_postponegenerationuntil");
             setupLink.LinkCriteria.AddCondition("statecode", ConditionOperator.Equal, (int)ActiveState.Active);
             setupLink.LinkCriteria.AddCondition("ofs_autogeneratewo", ConditionOperator.Equal, true);
 
-            // BL7.1.3: each date is judged in the zone of its agreement's owner.
+            // Each date is judged in the zone of its agreement's owner.
             var agreementLink = dueQuery.AddLink("ofs_agreement", "ofs_agreement", "ofs_agreementid");
             agreementLink.EntityAlias = "a";
             agreementLink.Columns = new ColumnSet("ownerid", "ofs_agreementrecordgeneration");
@@ -569,7 +569,7 @@ namespace OpenFieldService.Plugins.Logic
                 // postponement or the setup's one is enough to skip.
                 if ((postponed != null && postponed.Value > today) || (setupPostponed != null && setupPostponed.Value > today))
                 {
-                    continue;   // postponed (BL16.8.1.3, BL16.8.1.6)
+                    continue;   // postponed
                 }
 
                 // The hand-over is only this stamp. The work order itself is made by
@@ -584,7 +584,7 @@ namespace OpenFieldService.Plugins.Logic
         }
 
         /// <summary>
-        /// Generates the work order, work order lines and resource requirement for a booking date (BL16.11), and a
+        /// Generates the work order, work order lines and resource requirement for a booking date, and a
         /// booking for the preferred resource when the setup asks for one. Used both for a date the work generator
         /// handed over and for a date handed over by hand, where a stopping condition is a sentence for the user
         /// rather than a back-office failure.
@@ -794,7 +794,7 @@ namespace OpenFieldService.Plugins.Logic
                 _service.Create(row);
             }
 
-            // One resource requirement per work order (BL16.11), with the date's window (CS225).
+            // One resource requirement per work order, with the date's window.
             var requirement = new Requirements(_service, _scheduling, _tagged).FindPrimary(workOrderId, "ofs_duration");
             if (requirement != null)
             {
@@ -900,8 +900,7 @@ namespace OpenFieldService.Plugins.Logic
         }
 
         // ---------------------------------------------------------------------------
-        // Copying a booking incident's items into its agreement: once per incident, from its type's templates
-        // (BL16.8.11, CS109-CS110, CS120-CS123).
+        // Copying a booking incident's items into its agreement: once per incident, from its type's templates.
 
         public void CopyIncidentItems(Guid incidentId)
         {
@@ -958,7 +957,7 @@ namespace OpenFieldService.Plugins.Logic
                 var current = product == null ? null : _service.Retrieve("ofs_product", product.Id, new ColumnSet("ofs_name", "ofs_price", "statecode"));
                 if (current == null || current.GetAttributeValue<OptionSetValue>("statecode")?.Value != (int)ActiveState.Active)
                 {
-                    continue;   // the product was deleted or deactivated (BL16.8.11)
+                    continue;   // the product was deleted or deactivated
                 }
                 var line = New("ofs_agreementbookingproduct");
                 line["ofs_name"] = current.GetAttributeValue<string>("ofs_name");
@@ -1144,11 +1143,11 @@ namespace OpenFieldService.Plugins.Logic
 
         /// <summary>
         /// The date in the agreement owner's zone's local clock: a date boundary is a local midnight, so the
-        /// comparisons read its clock rather than the Dataverse user's zone (CS185, BL7.1.3, BL16.8.4.3).
+        /// comparisons read its clock rather than the Dataverse user's zone.
         /// </summary>
         private DateTime Today(EntityReference owner) => _zones.LocalNow(_zones.OwnerZone(owner)).Date;
 
-        /// <summary>The column date time values are written without a Kind (BL0.4): "2025-10-09T00:00:00Z" becomes "2025-10-09T00:00:00".</summary>
+        /// <summary>The column date time values are written without a Kind: "2025-10-09T00:00:00Z" becomes "2025-10-09T00:00:00".</summary>
         private static DateTime DateOnly(DateTime day) => DateTime.SpecifyKind(day.Date, DateTimeKind.Unspecified);
 
         /// <summary>
