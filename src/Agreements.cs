@@ -188,8 +188,8 @@ namespace OpenFieldService.Plugins
         private static readonly string[] Required =
             { "ofs_resourcerequirement", "ofs_resource", "ofs_starttime", "ofs_endtime" };
 
-        private static readonly System.Collections.Generic.Dictionary<string, string> Labels =
-            new System.Collections.Generic.Dictionary<string, string>
+        private static readonly Dictionary<string, string> Labels =
+            new Dictionary<string, string>
             {
                 ["ofs_resourcerequirement"] = "Resource Requirement",
                 ["ofs_resource"] = "Resource",
@@ -329,7 +329,7 @@ namespace OpenFieldService.Plugins
     }
 
     /// <summary>
-    /// Before save of ofs_inspectiontemplate: template checks by the inspection logic.
+    /// Before save of ofs_inspectiondefinition: template checks by the inspection logic.
     /// </summary>
     public class InspectionTemplatePreOperation : OfsPlugin
     {
@@ -346,7 +346,7 @@ namespace OpenFieldService.Plugins
     }
 
     /// <summary>
-    /// After save of ofs_inspectiontemplate: hands the pre and post images to the inspection logic.
+    /// After save of ofs_inspectiondefinition: hands the pre and post images to the inspection logic.
     /// </summary>
     public class InspectionTemplatePostOperation : OfsPlugin
     {
@@ -361,7 +361,7 @@ namespace OpenFieldService.Plugins
     }
 
     /// <summary>
-    /// Before save of msdyn_workordertask: task checks by the inspection logic.
+    /// Before save of ofs_workorderservicetask and ofs_servicetasktype: task checks by the inspection logic.
     /// </summary>
     public class ServiceTaskInspectionPreOperation : OfsPlugin
     {
@@ -378,7 +378,7 @@ namespace OpenFieldService.Plugins
     }
 
     /// <summary>
-    /// After save of msdyn_inspectionresponse: hands the pre and post images to the inspection logic.
+    /// After save of ofs_inspectionresponse: hands the pre and post images to the inspection logic.
     /// </summary>
     public class InspectionResponseCompleted : OfsPlugin
     {

@@ -6,7 +6,6 @@
 using OpenFieldService.Plugins.Common;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using ColumnSet = Microsoft.Xrm.Sdk.Query.ColumnSet;
 
 namespace OpenFieldService.Plugins
 {

@@ -12,7 +12,7 @@ namespace OpenFieldService.Plugins.Common
     {
         private readonly List<KeyValuePair<string, object>> _items = new List<KeyValuePair<string, object>>();
 
-        public System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, object>> Items
+        public IEnumerable<KeyValuePair<string, object>> Items
         {
             get { return _items; }
         }
@@ -22,7 +22,7 @@ namespace OpenFieldService.Plugins.Common
         /// </summary>
         public void Add(string key, object value)
         {
-            _items.Add(new System.Collections.Generic.KeyValuePair<string, object>(key, value));
+            _items.Add(new KeyValuePair<string, object>(key, value));
         }
 
         public bool Has(string key)
@@ -52,9 +52,9 @@ namespace OpenFieldService.Plugins.Common
         /// <summary>
         /// The as cast gives null when the key is missing or its value is not a List&lt;object&gt;.
         /// </summary>
-        public System.Collections.Generic.List<object> Array(string key)
+        public List<object> Array(string key)
         {
-            return this[key] as System.Collections.Generic.List<object>;
+            return this[key] as List<object>;
         }
     }
 }
