@@ -499,7 +499,7 @@ namespace OpenFieldService.Plugins.Logic
             Entity task = QueryFirst("ofs_workorderservicetask",
                 "ofs_inspectionresponseid", responseId,
                 "ofs_workorder", "ofs_customerasset", "ofs_booking");
-            EntityReference respondant = null;
+            EntityReference respondent = null;
             if (task != null)
             {
                 parent["ofs_workorderservicetask"] = task.ToEntityReference();
@@ -519,22 +519,22 @@ namespace OpenFieldService.Plugins.Logic
                 {
                     Entity act = _service.Retrieve("ofs_bookableresourcebooking",
                         booking.Id, new ColumnSet("ofs_resource"));
-                    respondant = act.GetAttributeValue<EntityReference>("ofs_resource");
+                    respondent = act.GetAttributeValue<EntityReference>("ofs_resource");
                 }
             }
             EntityReference respondentOwner = response.GetAttributeValue<EntityReference>("ownerid");
             // The owner's bookable resource is used only when no booking resource was found and
             // the owner is a user rather than a team. The oldest active ofs_bookableresource for
             // that user is taken.
-            if (respondant == null && respondentOwner?.LogicalName == "systemuser")
+            if (respondent == null && respondentOwner?.LogicalName == "systemuser")
             {
-                respondant = QueryFirst("ofs_bookableresource", "ofs_userid", respondentOwner.Id)?
+                respondent = QueryFirst("ofs_bookableresource", "ofs_userid", respondentOwner.Id)?
                     .ToEntityReference();
             }
             // ofs_resource is always written, even as null. The task keys exist only when a task
             // was found, and ofs_serviceaccount only when it has a work order. Keys missing here
             // are not sent, so updated rows keep their old values in those columns.
-            parent["ofs_resource"] = respondant;
+            parent["ofs_resource"] = respondent;
             parent["ofs_inspection"] = template.GetAttributeValue<EntityReference>("ofs_parentinspectionid");
             parent["ofs_inspectionresponseid"] = response.ToEntityReference();
 
@@ -717,9 +717,9 @@ namespace OpenFieldService.Plugins.Logic
             if (list != null)
             {
                 // Repeaters and multi checklists: members joined ", ".
-                if (question.Type == 583120009)   // multicheck: each selection is an {id,name} object
+                if (question.Type == 583120009)   // file: each upload is an object with a name
                 {
-                    // Multicheck items that aren't objects or have no name are dropped. Lists of
+                    // File items that aren't objects or have no name are dropped. Lists of
                     // other question types go through label instead.
                     return string.Join(", ", list.Select(i =>
                         (i as JsonObject)?.Text("name")).Where(

@@ -50,7 +50,7 @@ namespace OpenFieldService.Plugins.Logic
             };
             query.Criteria.AddCondition("ofs_workorder", ConditionOperator.Equal, workOrderId);
             query.Criteria.AddCondition("ofs_isprimary", ConditionOperator.Equal, true);
-            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, state_active);
+            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, StateActive);
             // If several active primaries exist, TopCount 1 with this ascending order makes every
             // caller pick the same, earliest-created one.
             query.AddOrder("createdon", OrderType.Ascending);
@@ -110,7 +110,7 @@ namespace OpenFieldService.Plugins.Logic
                 var duration = type[1];
                 var query = new QueryExpression(type[0]) {ColumnSet = new ColumnSet(duration)};
                 query.Criteria.AddCondition("ofs_workorder", ConditionOperator.Equal, workOrderId);
-                query.Criteria.AddCondition("statecode", ConditionOperator.Equal, state_active);
+                query.Criteria.AddCondition("statecode", ConditionOperator.Equal, StateActive);
                 // The NotNull filter keeps needs without a duration out of both the sum and the
                 // count. Example: incidents of 30 and 45 plus a service of 60 give 135; no needs,
                 // or only needs lacking a duration, give DefaultBookingDuration.
@@ -146,7 +146,7 @@ namespace OpenFieldService.Plugins.Logic
         /// The active state value, used in every statecode filter and in the state check of
         /// RecalculateFromBookings.
         /// </summary>
-        private const int state_active = 0;
+        private const int StateActive = 0;
 
         /// <summary>Keeps the primary requirement's priority in step with the work order.</summary>
         public void SetPriority(Guid workOrderId, EntityReference priority)
@@ -192,7 +192,7 @@ namespace OpenFieldService.Plugins.Logic
                 ColumnSet = new ColumnSet("ofs_status")
             };
             query.Criteria.AddCondition("ofs_workorder", ConditionOperator.Equal, workOrderId);
-            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, state_active);
+            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, StateActive);
             foreach (var requirement in _service.RetrieveMultiple(query).Entities) SetStatus(requirement, status);
         }
 
@@ -205,7 +205,7 @@ namespace OpenFieldService.Plugins.Logic
                     "ofs_status", "ofs_workorder", "statecode"));
             // Inactive requirements are left as they are; a missing statecode also yields null and
             // returns here.
-            if (requirement.GetAttributeValue<OptionSetValue>("statecode")?.Value != state_active) return;
+            if (requirement.GetAttributeValue<OptionSetValue>("statecode")?.Value != StateActive) return;
             var workOrderRef = requirement.GetAttributeValue<EntityReference>("ofs_workorder");
             if (workOrderRef != null)
             {
@@ -224,7 +224,7 @@ namespace OpenFieldService.Plugins.Logic
                 ColumnSet = new ColumnSet("ofs_bookingstatus")
             };
             query.Criteria.AddCondition("ofs_resourcerequirement", ConditionOperator.Equal, requirementId);
-            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, state_active);
+            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, StateActive);
             // Canceled visits are dropped before the test, so they neither block completion nor
             // count as a visit.
             var activeBookings = _service.RetrieveMultiple(query).Entities

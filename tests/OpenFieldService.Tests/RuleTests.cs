@@ -106,17 +106,17 @@ public class RuleTests
     }
 
     [Fact]
-    public void AnswerTextShowsLabelsOtherWithItsCommentAndMulticheckNames()
+    public void AnswerTextShowsLabelsOtherWithItsCommentAndFileNames()
     {
         var choice = new TemplateQuestion { Type = 583120007, Choices = new() { ["a"] = "Alpha" } };
         Assert.Equal("Alpha, Other: rust", Inspections.AnswerText(choice, new List<object> { "a", "other" }, "rust"));
         choice.Choices["other"] = "Something else";
         Assert.Equal("Something else", Inspections.AnswerText(choice, "other", "rust"));
 
-        var multicheck = new TemplateQuestion { Type = 583120009 };
+        var file = new TemplateQuestion { Type = 583120009 };
         var first = new JsonObject();
         first.Add("name", "Hose");
-        Assert.Equal("Hose", Inspections.AnswerText(multicheck, new List<object> { first, new JsonObject(), "x" }));
+        Assert.Equal("Hose", Inspections.AnswerText(file, new List<object> { first, new JsonObject(), "x" }));
     }
 
     [Fact]
