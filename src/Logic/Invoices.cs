@@ -10,8 +10,6 @@ namespace OpenFieldService.Plugins.Logic
 {
 	using System;
 	using System.Collections.Generic;
-	using System.Linq;
-	using Microsoft.Crm.Sdk.Messages;
 	using Microsoft.Xrm.Sdk;
 	using Microsoft.Xrm.Sdk.Query;
 
@@ -217,32 +215,11 @@ namespace OpenFieldService.Plugins.Logic
 		/// <summary>The date as the posting user's clock reads it.</summary>
 		DateTime LocalDate(DateTime utc, Guid userId)
 		{
-			// Reads the posting user's time zone code. A missing settings row or an empty code
-			// falls back to the UTC calendar date.
-			var settings = _systemService.RetrieveMultiple(new QueryExpression("usersettings")
-			{
-				ColumnSet = new ColumnSet("timezonecode"),
-				Criteria =
-				{
-					Conditions = { new ConditionExpression("systemuserid", ConditionOperator.Equal, userId) },
-				},
-			}).Entities.FirstOrDefault();
-
-			int? timeZone = settings?.GetAttributeValue<int?>("timezonecode");
-			if (timeZone == null)
-				return DateTime.SpecifyKind(utc.Date, DateTimeKind.Unspecified);
-
-			// The platform converts the full UTC instant, so a completion late or early in the UTC
-			// day can land on the previous or next local day.
-			var response = (LocalTimeFromUtcTimeResponse)_systemService.Execute(
-				new LocalTimeFromUtcTimeRequest
-				{
-					TimeZoneCode = timeZone.Value,
-					UtcTime = DateTime.SpecifyKind(utc, DateTimeKind.Utc),
-				});
-
-			// Only the date part is kept, marked Unspecified, the same as on the fallback path.
-			return DateTime.SpecifyKind(response.LocalTime.Date, DateTimeKind.Unspecified);
+			// A missing settings row or an empty zone code leaves the UTC calendar date. Otherwise the
+			// platform converts the full UTC instant, so a completion late or early in the UTC day can
+			// land on the previous or next local day. Only the date part is kept, marked Unspecified.
+			var zones = new TimeZones(_systemService);
+			return DateTime.SpecifyKind(zones.ToLocal(utc, zones.UserZone(userId)).Date, DateTimeKind.Unspecified);
 		}
 
 	}
